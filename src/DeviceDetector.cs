@@ -117,6 +117,7 @@ namespace VXL1_16P_FirmwareUpdater
                 // pending read.
                 m_udpClient.BeginReceive(Received, null);
                 m_udpClient.MulticastLoopback = false;
+                m_udpClient.EnableBroadcast = true;
             }
             catch
             {

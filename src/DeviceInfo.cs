@@ -8,6 +8,7 @@ namespace VXL1_16P_FirmwareUpdater
         public enum DeviceStatus
         {
             None,
+            Ready,
             Skip,
             Updating,
             Error_Timeout,

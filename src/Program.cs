@@ -20,17 +20,19 @@ namespace VXL1_16P_FirmwareUpdater
         [STAThread]
         static void Main()
         {
-            using (Mutex mutex = new Mutex(false, MutexName))
-            {
-                // Everyone gets full control so that instances started under other accounts can
-                // open the same mutex.
-                MutexAccessRule account = new MutexAccessRule(
-                    new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                    MutexRights.FullControl, AccessControlType.Allow);
-                MutexSecurity security = new MutexSecurity();
-                security.AddAccessRule(account);
-                mutex.SetAccessControl(security);
+            // Everyone gets full control so that instances started under other accounts can
+            // open the same mutex.
+            MutexAccessRule account = new MutexAccessRule(
+                new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                MutexRights.FullControl, AccessControlType.Allow);
+            MutexSecurity security = new MutexSecurity();
+            security.AddAccessRule(account);
 
+            bool createdNew;
+            // The security is handed to the constructor: SetAccessControl afterwards is not
+            // supported everywhere the program runs.
+            using (Mutex mutex = new Mutex(false, MutexName, out createdNew, security))
+            {
                 bool hasOwnership = false;
                 try
                 {
