@@ -30,7 +30,6 @@ namespace VXL1_16P_FirmwareUpdater
         private ColumnHeader columnHeaderStatus;
 
         private IUpdateManager m_manager;
-        private string m_networkInterfaceName = "";
 
         public MainForm(IUpdateManager manager)
         {
@@ -100,12 +99,11 @@ namespace VXL1_16P_FirmwareUpdater
         {
             using (NetworkDialog dialog = new NetworkDialog())
             {
-                dialog.SelectedNICName = this.m_networkInterfaceName;
+                dialog.SelectedNICName = this.m_textBoxNetwork.Text;
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    this.m_networkInterfaceName = dialog.SelectedNICName;
-                    this.m_manager.SetNetworkInterfaceName(this.m_networkInterfaceName);
-                    this.m_textBoxNetwork.Text = this.m_networkInterfaceName;
+                    this.m_manager.SetNetworkInterfaceName(dialog.SelectedNICName);
+                    this.m_textBoxNetwork.Text = dialog.SelectedNICName;
                 }
             }
             this.UpdateControls();

@@ -118,7 +118,7 @@ namespace VXL1_16P_FirmwareUpdater.Stubs
 
         /// <summary>
         /// A request carries the "YSDP" header, a length that counts the rest, a clear response
-        /// bit and at least the service-name length byte.
+        /// bit and the whole service name.
         /// </summary>
         private static bool IsRequest(byte[] data)
         {
