@@ -30,6 +30,8 @@ namespace VXL1_16P_FirmwareUpdater
         /// </summary>
         private void Received(IAsyncResult ar)
         {
+            // The client this receive was armed on; SendRequest may have replaced m_udpClient since.
+            var client = (UdpClient)ar.AsyncState;
             try
             {
                 // The receive is re-armed after this try block, so even an early return here keeps
@@ -43,7 +45,7 @@ namespace VXL1_16P_FirmwareUpdater
                 // Throws once the socket has been closed by SendRequest or Dispose. The empty
                 // catch swallows that, and the re-arm below then fails silently on the disposed
                 // client.
-                var data = m_udpClient.EndReceive(ar, ref remoteEP);
+                var data = client.EndReceive(ar, ref remoteEP);
 
                 //受信データ解析
                 var rcvPacket = new YSDPPacket();
@@ -87,7 +89,7 @@ namespace VXL1_16P_FirmwareUpdater
             {
                 // Re-arms the receive for the next response. Without it only the first reply would
                 // ever be seen.
-                m_udpClient?.BeginReceive(Received, null);
+                client.BeginReceive(Received, client);
             }
             catch
             {
@@ -115,7 +117,7 @@ namespace VXL1_16P_FirmwareUpdater
                 m_udpClient = new UdpClient(localEP);
                 // The receive is armed before sending, so a fast reply cannot arrive with no
                 // pending read.
-                m_udpClient.BeginReceive(Received, null);
+                m_udpClient.BeginReceive(Received, m_udpClient);
                 m_udpClient.MulticastLoopback = false;
                 m_udpClient.EnableBroadcast = true;
             }
