@@ -76,28 +76,28 @@ namespace VXL1_16P_FirmwareUpdater
         /// </summary>
         private void ReceiveDeviceID(NetworkStream ns)
         {
-            var loc = SendCommand(CommandDeviceID, ns);
-            if (loc != "")
+            var reply = SendCommand(CommandDeviceID, ns);
+            if (reply != "")
             {
-                m_receivedDeviceID = loc;
+                m_receivedDeviceID = reply;
             }
         }
 
         private void ReceiveDeviceLabel(NetworkStream ns)
         {
-            var loc = SendCommand(CommandDeviceLabel, ns);
-            if (loc != "")
+            var reply = SendCommand(CommandDeviceLabel, ns);
+            if (reply != "")
             {
-                m_receivedDeviceLabel = loc;
+                m_receivedDeviceLabel = reply;
             }
         }
 
         private void ReceiveFirmVersion(NetworkStream ns)
         {
-            var loc = SendCommand(CommandFirmVersion, ns);
-            if (loc != "")
+            var reply = SendCommand(CommandFirmVersion, ns);
+            if (reply != "")
             {
-                m_receivedFirmVersion = loc;
+                m_receivedFirmVersion = reply;
             }
         }
 

@@ -489,8 +489,8 @@ namespace VXL1_16P_FirmwareUpdater
                 var length = stream.Read(buffer, 0, buffer.Length);
                 if (length > 0)
                 {
-                    var loc = new ASCIIEncoding().GetString(buffer, 0, length);
-                    str += loc;
+                    var received = new ASCIIEncoding().GetString(buffer, 0, length);
+                    str += received;
                 }
                 else
                 {
