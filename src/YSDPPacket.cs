@@ -189,8 +189,8 @@ namespace VXL1_16P_FirmwareUpdater
 
             var enc = new UTF8Encoding();
             // For example, an 8-byte service name puts the info-block length at offsets 39 and 40.
-            int index1 = 31 + bytes[30];
-            if (bytes.Length < index1 + 2)
+            int lengthIndex = 31 + bytes[30];
+            if (bytes.Length < lengthIndex + 2)
             {
                 return false;
             }
@@ -198,37 +198,37 @@ namespace VXL1_16P_FirmwareUpdater
 
             // A zero info-block length means no maker, model or host, and those stay empty. The
             // value is otherwise only tested for zero.
-            if ((bytes[index1] * 256 + bytes[index1 + 1]) != 0)
+            if ((bytes[lengthIndex] * 256 + bytes[lengthIndex + 1]) != 0)
             {
-                int index2 = index1 + 2;
-                if (bytes.Length <= index2)
+                int makerIndex = lengthIndex + 2;
+                if (bytes.Length <= makerIndex)
                 {
                     return false;
                 }
-                byte length1 = bytes[index2];
-                int index3 = index2 + 1 + length1;
-                if (bytes.Length <= index3)
+                byte makerLength = bytes[makerIndex];
+                int modelIndex = makerIndex + 1 + makerLength;
+                if (bytes.Length <= modelIndex)
                 {
                     return false;
                 }
-                this.m_makerName = enc.GetString(bytes, index2 + 1, length1);
+                this.m_makerName = enc.GetString(bytes, makerIndex + 1, makerLength);
 
-                byte length2 = bytes[index3];
-                int index4 = index3 + 1 + length2;
-                if (bytes.Length <= index4)
+                byte modelLength = bytes[modelIndex];
+                int hostIndex = modelIndex + 1 + modelLength;
+                if (bytes.Length <= hostIndex)
                 {
                     return false;
                 }
-                this.m_modelName = enc.GetString(bytes, index3 + 1, length2);
+                this.m_modelName = enc.GetString(bytes, modelIndex + 1, modelLength);
 
-                byte length3 = bytes[index4];
+                byte hostLength = bytes[hostIndex];
                 // The last string may end exactly at the end of the packet, hence < rather than
                 // <=.
-                if (bytes.Length < index4 + 1 + length3)
+                if (bytes.Length < hostIndex + 1 + hostLength)
                 {
                     return false;
                 }
-                this.m_hostName = enc.GetString(bytes, index4 + 1, length3);
+                this.m_hostName = enc.GetString(bytes, hostIndex + 1, hostLength);
             }
 
             return true;
@@ -267,16 +267,16 @@ namespace VXL1_16P_FirmwareUpdater
             // Placeholders, overwritten once the total size is known.
             list.Add(0x00);     // Length (for 0-255)
             list.Add(0x00);     // Length (for 256-)
-            byte data = 0x00;
+            byte flags = 0x00;
             if (this.m_messageType == MessageType.Response)
             {
-                data = (byte)(data | 0x80);
+                flags = (byte)(flags | 0x80);
             }
             if (this.m_ysdpStatus == YSDPStatus.SessionEmpty)
             {
-                data = (byte)(data | 0x01);
+                flags = (byte)(flags | 0x01);
             }
-            list.Add(data);
+            list.Add(flags);
             byte masterAddressType = (byte)((this.m_ipAddress == null) ? 0x00 :
                 (this.m_ipAddress.AddressFamily == AddressFamily.InterNetwork) ? 0x04 :
                     (this.m_ipAddress.AddressFamily == AddressFamily.InterNetworkV6) ? 0x06 : 0x00);
