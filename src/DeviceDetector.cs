@@ -41,7 +41,7 @@ namespace VXL1_16P_FirmwareUpdater
                     return;
                 }
 
-                var remoteEP = (IPEndPoint)null;
+                IPEndPoint remoteEP = null;
                 // Throws once the socket has been closed by SendRequest or Dispose. The empty
                 // catch swallows that, and the re-arm below then fails silently on the disposed
                 // client.
@@ -110,7 +110,6 @@ namespace VXL1_16P_FirmwareUpdater
             m_udpClient?.Close();
 
             //送受信クライアントの用意
-            IPAddress bcastAddress;
             try
             {
                 IPEndPoint localEP = new IPEndPoint(ip, PortNumber);
@@ -129,7 +128,7 @@ namespace VXL1_16P_FirmwareUpdater
             }
 
             //送信元機器のネットワークアドレスから、ダイレクトブロードキャストアドレスを算出
-            bcastAddress = GetDirectedBroadcastAddress(ip, sub);
+            IPAddress bcastAddress = GetDirectedBroadcastAddress(ip, sub);
             if (bcastAddress == null)
             {
                 //ネットワークアドレスに対応するブロードキャストアドレス取得失敗

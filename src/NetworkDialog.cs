@@ -97,8 +97,7 @@ namespace VXL1_16P_FirmwareUpdater
         private void ListViewNetworkInterface_SelectedIndexChanged(object sender, EventArgs e)
         {
             // OK stays disabled until exactly one row is selected.
-            bool enabled = (this.m_listViewNetworkInterface.SelectedItems.Count == 1);
-            this.m_buttonOK.Enabled = enabled;
+            this.m_buttonOK.Enabled = (this.m_listViewNetworkInterface.SelectedItems.Count == 1);
         }
 
         protected override void Dispose(bool disposing)

@@ -301,8 +301,7 @@ namespace VXL1_16P_FirmwareUpdater
             }
             else
             {
-                byte[] macAddressBytes = new byte[6];
-                list.AddRange(macAddressBytes);
+                list.AddRange(new byte[6]);
             }
 
             var enc = new UTF8Encoding();
